@@ -1,0 +1,267 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using TransportPacket;
+
+namespace TSreader
+{
+    /// <summary>
+    /// Reads a transport stream as fixed 188-byte packets, counted from the first 0x47 sync byte;
+    /// every position the class hands out is aligned to that offset.
+    /// </summary>
+    public class TSreader : BinaryReader
+    {
+        private long firstSyncBytePos;
+
+        private long firstVideoPTS;
+
+
+        private byte VideoStreamID = 0xE0;
+        private byte AC3StreamID = 0xC0;
+
+        private long paketCount;
+
+        public long PaketCount
+        {
+            get { return paketCount; }
+        }
+
+        public long CurrentPaket
+        {
+            get
+            {
+                // Integer division, so a position partway into a packet gives that packet's index.
+                return (BaseStream.Position - firstSyncBytePos) / 188;
+            }
+        }
+
+        private long videoPID;
+
+        public long FirstSyncBytePosition
+        {
+            get { return firstSyncBytePos; }
+        }
+
+        public long VideoPID
+        {
+            get { return videoPID; }
+        }
+
+        private List<long> audioPIDs;
+
+        public List<long> AudioPIDs
+        {
+            get { return audioPIDs; }
+        }
+
+        long ZeitToleranz = 9000;   //ca. 0,1 sek
+
+        public TSreader(string filename)
+            : base(File.OpenRead(filename))
+        {
+            // Skips leading bytes up to the first sync byte, then steps back so the stream sits on
+            // it.
+            while (ReadByte() != 0x47) { }
+            BaseStream.Position -= 1;
+            firstSyncBytePos = BaseStream.Position;
+
+            
+            // The first video IDR packet gives the video PID and the PTS that all time-based seeks
+            // count from.
+            TransportPacket.TransportPacket p = GetNextIDRTSPaket();
+            firstVideoPTS = p.Pes.getPTS();
+            videoPID = p.PID;
+            // Scanning goes on from just after that IDR packet, so audio PIDs that appear only
+            // before it are not listed.
+            audioPIDs = FindAllAudioPIDs();
+            // Any partial packet at the end of the file is left out of the count.
+            paketCount = (BaseStream.Length - firstSyncBytePos) / 188;
+
+            BaseStream.Position = FirstSyncBytePosition;
+        }
+
+        private List<long> FindAllAudioPIDs()
+        {
+            List<long> pids = new List<long>();
+            pids.Clear();
+            for (int i = 0; i < 9000; i++)
+            {
+                TransportPacket.TransportPacket p = GetNextTSPaket();
+                if (p.HasPES)
+                {
+                    // Masking with 0xE0 matches the MPEG audio stream IDs 0xC0 to 0xDF; 0xBD and
+                    // 0xBF are private streams, which can also carry audio.
+                    if (((p.Pes.StreamID & 0xE0) == 192 ||
+                            p.Pes.StreamID == 0xBD ||
+                            p.Pes.StreamID == 0xBF) & !pids.Contains(p.PID))
+                    {
+                        pids.Add(p.PID);
+                    }
+                }
+            }
+            return pids;
+        }
+
+        public void SetToFirstSyncByte()
+        {
+            BaseStream.Position = FirstSyncBytePosition;   
+        }
+
+        public TransportPacket.TransportPacket GetNextTSPaket()
+        {
+            // Resyncs on the next 0x47 byte, so a read that starts inside a packet still lands on
+            // a packet boundary.
+            while (ReadByte() != 0x47) { }
+            BaseStream.Position -= 1;
+            byte[] buffer = new byte[188];
+            int pos = Read(buffer, 0, buffer.Length);
+            if (pos == 0) return null;
+            TransportPacket.TransportPacket tsp = new TransportPacket.TransportPacket(buffer);
+            return tsp;
+
+        }
+
+        public TransportPacket.TransportPacket GetNextIDRTSPaket()
+        {
+            while (ReadByte() != 0x47) { }
+            BaseStream.Position -= 1;
+            byte[] buffer = new byte[188];
+            int pos = Read(buffer, 0, buffer.Length);
+            if (pos == 0) return null;
+            TransportPacket.TransportPacket tsp = new TransportPacket.TransportPacket(buffer);
+
+            while (!tsp.IsIDR || tsp.Pes.StreamID != VideoStreamID)
+            {
+                pos = Read(buffer, 0, buffer.Length);
+                if (pos == 0) return null;
+                tsp = new TransportPacket.TransportPacket(buffer);
+            }
+
+            return tsp;
+        }
+
+        public TransportPacket.TransportPacket GetPrevTSPaket()
+        {
+            while (ReadByte() != 0x47) { }
+            BaseStream.Position -= 1;
+            byte[] buffer = new byte[188];
+            // After the resync the stream sits just past the packet last read, so going back two
+            // packets reads the one before it.
+            BaseStream.Position -= 2*(buffer.Length);
+            int pos = Read(buffer, 0, buffer.Length);
+            if (pos == 0) return null;
+            TransportPacket.TransportPacket tsp = new TransportPacket.TransportPacket(buffer);
+            return tsp;
+
+        }
+
+        public TransportPacket.TransportPacket GetPrevIDRTSPaket()
+        {
+            while (ReadByte() != 0x47) { }
+            BaseStream.Position -= 1;
+            byte[] buffer = new byte[188];
+            TransportPacket.TransportPacket tsp;
+            do
+            {   
+                // Each pass steps back past the packet just read, walking the file one packet at a
+                // time until it reaches a video IDR packet.
+                BaseStream.Position -= 2 * (buffer.Length);
+                int pos = Read(buffer, 0, buffer.Length);
+                if (pos == 0) return null;
+                tsp = new TransportPacket.TransportPacket(buffer);
+            } while (!tsp.IsIDR || tsp.Pes.StreamID != VideoStreamID);
+            
+            return tsp;
+        }
+
+        public TransportPacket.TransportPacket FindTSPaket(long pts)
+        {
+            while (ReadByte() != 0x47) { }
+            BaseStream.Position -= 1;
+
+            BaseStream.Position = FirstSyncBytePosition;
+            long startpull = FirstSyncBytePosition;
+            long endpull = BaseStream.Length;
+            TransportPacket.TransportPacket act;
+            long zaehler = 0;
+            do
+            {
+                zaehler++;
+                // This is a binary search over byte offsets, and it relies on PTS values rising
+                // through the file. The midpoint is rounded down to a whole packet; for example,
+                // 1000 becomes 940, which is 5 × 188.
+                long middlepull = startpull + (endpull - startpull) / 2;
+                middlepull = (middlepull / 188) * 188;
+                BaseStream.Position = middlepull + FirstSyncBytePosition;
+                // Packets without a PES have no PTS to compare, so the search keeps reading until
+                // one has.
+                do
+                {
+                    act = GetNextTSPaket();
+                } while (!act.HasPES);
+                if (act.Pes.getPTS() > pts - ZeitToleranz &&
+                    act.Pes.getPTS() < pts + ZeitToleranz) return act;
+                if (act.Pes.getPTS() > pts) endpull = middlepull;
+                if (act.Pes.getPTS() < pts) startpull = middlepull;
+
+            } while (zaehler <= 10000);
+            return act;
+        }
+
+        public TransportPacket.TransportPacket FindIDRTSPaket(long pts)
+        {
+            FindTSPaket(pts);
+            // The start of the packet that FindTSPaket found; the forward search begins from here.
+            long mp = BaseStream.Position - 188;
+
+            TransportPacket.TransportPacket prev = GetPrevIDRTSPaket();
+            long prevPosAfterRead = BaseStream.Position;
+
+            BaseStream.Position = mp;  
+            TransportPacket.TransportPacket next = GetNextIDRTSPaket();
+            long nextPosAfterRead = BaseStream.Position;
+
+            if (prev == null)
+            {
+                BaseStream.Position = nextPosAfterRead;  
+                return next;
+            }
+            if (next == null)
+            {
+                BaseStream.Position = prevPosAfterRead;
+                return prev;
+            }
+            // Takes the IDR packet nearer in PTS. On a tie it takes the earlier one. The stream is
+            // left just after the packet returned.
+            if (pts - prev.Pes.getPTS() > next.Pes.getPTS() - pts)
+            {
+                BaseStream.Position = nextPosAfterRead;  
+                return next;
+            }
+            else
+            {
+                BaseStream.Position = prevPosAfterRead;
+                return prev;
+            }
+        }
+
+        public TransportPacket.TransportPacket FindTSPaketFromTime(long time)
+        {
+            // The time is in milliseconds on the 90 kHz PTS clock, so 2000 ms is 180000 ticks past
+            // the first video PTS.
+            long pts = (time * (long)90)+ firstVideoPTS;
+            TransportPacket.TransportPacket tsp = FindTSPaket(pts);
+            return tsp;
+        }
+
+        public TransportPacket.TransportPacket FindIDRTSPaketFromTime(long time)
+        {
+            long pts = (time * (long)90) + firstVideoPTS;
+            TransportPacket.TransportPacket tsp = FindIDRTSPaket(pts);
+            return tsp;
+        }
+        
+
+    }
+}
