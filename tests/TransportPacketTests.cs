@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using TransportPacket;
 using Xunit;
 using static Tests.Pakete;
@@ -149,6 +151,30 @@ namespace Tests
             a[3] = 0x27;
             new TransportPacket.TransportPacket(a).setContinuityCounter(3);
             Assert.Equal(0x27, a[3]);
+        }
+
+        [Fact]
+        public void Job6_ReadsThePat()
+        {
+            // As ffmpeg writes it: pointer field 0, program 1 on PMT PID 0x1000.
+            TransportPacket.TransportPacket p = new TransportPacket.TransportPacket(Paket(0,
+                0x00, 0x00, 0xB0, 0x0D, 0x00, 0x01, 0xC1, 0x00, 0x00, 0x00, 0x01, 0xF0, 0x00, 0x2A, 0xB1, 0x04, 0xB2));
+            Assert.True(p.HasPAT);
+            Assert.Equal(new Dictionary<int, int> { { 1, 4096 } }, p.Pat.Programm_map_PID);
+
+            // Programs 0 (network PID, left out), 5 and 9, behind a pointer field of 0 and of 3.
+            byte[] table = { 0x00, 0xB0, 0x15, 0x00, 0x01, 0xC1, 0x00, 0x00, 0x00, 0x00, 0xE0, 0x10,
+                0x00, 0x05, 0xE1, 0x00, 0x00, 0x09, 0xE2, 0x34, 0x00, 0x00, 0x00, 0x00 };
+            Dictionary<int, int> expected = new Dictionary<int, int> { { 5, 256 }, { 9, 564 } };
+            p = new TransportPacket.TransportPacket(Paket(0, new byte[] { 0x00 }.Concat(table).ToArray()));
+            Assert.Equal(expected, p.Pat.Programm_map_PID);
+            p = new TransportPacket.TransportPacket(Paket(0, new byte[] { 0x03, 0xFF, 0xFF, 0xFF }.Concat(table).ToArray()));
+            Assert.True(p.HasPAT);
+            Assert.Equal(expected, p.Pat.Programm_map_PID);
+
+            p = new TransportPacket.TransportPacket(Paket(0x100, new byte[] { 0x00 }.Concat(table).ToArray()));
+            Assert.False(p.HasPAT);
+            Assert.Null(p.Pat);
         }
 
         [Fact]

@@ -27,8 +27,8 @@ namespace TransportPacket
         }
 
         /// <summary>
-        /// The byte at offset is read as the pointer field, and the table is looked for that many
-        /// bytes further on.
+        /// The byte at offset is read as the pointer field, and the table starts that many bytes
+        /// after the byte that follows it.
         /// </summary>
         public PAT(byte[] array, int offset)
         {
@@ -38,7 +38,7 @@ namespace TransportPacket
                 isPAT = false;
                 return;
             }
-            patOffset = offset + TSarray[offset]; //PointerField postion part of offset
+            patOffset = offset + 1 + TSarray[offset]; //PointerField skipped, then pointer_field bytes
             isPAT = auswerten();
         }
 
@@ -60,7 +60,8 @@ namespace TransportPacket
                     section_length = ((TSarray[patOffset + 1] & 0x0F) << 8);
                     section_length |= TSarray[patOffset + 2];
 
-                    for (int i = 5; i < (section_length - 4); i += 4)
+                    // The programs start 5 bytes after section_length and end before the 4-byte CRC.
+                    for (int i = patOffset + 3 + 5; i < (patOffset + 3 + section_length - 4); i += 4)
                     {
                         int program_number = TSarray[i] << 8;
                         program_number |= TSarray[i + 1];
