@@ -178,6 +178,21 @@ namespace Tests
         }
 
         [Fact]
+        public void Job7_WritesAndReadsTimestampFields()
+        {
+            byte[] b = new byte[5];
+            PTS.setPES_PTSField(b, 0, 90000);
+            Assert.Equal(new byte[] { 0x21, 0x00, 0x05, 0xBF, 0x21 }, b);
+
+            PTS.setPES_PTSField(b, 0, 0x1ABCDEF01);
+            Assert.Equal(0x1ABCDEF01, PTS.getPTSfromBytes(b, 0, false));
+            Assert.Equal(0xABCDEF01, PTS.getPTSfromBytes(b, 0, true));
+            PTS.setPCR(b, 0, 0x1ABCDEF01);
+            Assert.Equal(0x1ABCDEF01, PTS.getPCR(b, 0, false));
+            Assert.Equal(0xABCDEF01, PTS.getPCR(b, 0, true));
+        }
+
+        [Fact]
         public void Job8_FindsAnIdrStartCode()
         {
             byte[] a = Paket(0x100, 0x00, 0x00, 0x00, 0x01, 0x09, 0xF0, 0x00, 0x00, 0x00, 0x01, 0x67);
@@ -195,6 +210,14 @@ namespace Tests
             DoubleTransportPacket d = new DoubleTransportPacket(p1, p2);
             Assert.Equal(368, d.TSArray.Length);
             Assert.True(d.IsIDR);
+
+            // A start code in the last five bytes of the array.
+            a = Paket(0x100);
+            new byte[] { 0x00, 0x00, 0x00, 0x01, 0x27 }.CopyTo(a, 183);
+            Assert.True(new TransportPacket.TransportPacket(a).IsIDR);
+            a = Paket(0x100);
+            new byte[] { 0x00, 0x00, 0x00, 0x01, 0x67 }.CopyTo(a, 183);
+            Assert.True(new DoubleTransportPacket(p2, new TransportPacket.TransportPacket(a)).IsIDR);
         }
     }
 }

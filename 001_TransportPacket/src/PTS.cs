@@ -8,7 +8,7 @@ namespace TransportPacket
         /// </summary>
         public static long getPTSfromBytes(byte[] array, int offset, bool trim)
         {
-            long result = ((long)(array[offset + 0] & 0x06) << 29) | ((long)(array[offset + 1] & 0xFF) << 22)
+            long result = ((long)(array[offset + 0] & 0x0E) << 29) | ((long)(array[offset + 1] & 0xFF) << 22)
                         | ((long)(array[offset + 2] & 0xFE) << 14) | ((long)(array[offset + 3] & 0xFF) << 7)
                         | (long)((array[offset + 4] & 0xFE) >> 1);
             if (trim)

@@ -310,7 +310,7 @@ namespace TransportPacket
         }
         private static bool isInArray(byte[] array, byte[] value)
         {
-            for (int i = 0; i < (array.Length - value.Length); i++)
+            for (int i = 0; i <= (array.Length - value.Length); i++)
             {
                 bool isOK = true;
                 for (int j = 0; j < value.Length; j++)
@@ -612,7 +612,7 @@ namespace TransportPacket
         }
         private static bool isInArray(byte[] array, byte[] value)
         {
-            for (int i = 0; i < (array.Length - value.Length); i++)
+            for (int i = 0; i <= (array.Length - value.Length); i++)
             {
                 bool isOK = true;
                 for (int j = 0; j < value.Length; j++)
