@@ -88,6 +88,7 @@ namespace TSreader
             for (int i = 0; i < 9000; i++)
             {
                 TransportPacket.TransportPacket p = GetNextTSPaket();
+                if (p == null) break;
                 if (p.HasPES)
                 {
                     // Masking with 0xE0 matches the MPEG audio stream IDs 0xC0 to 0xDF; 0xBD and
@@ -103,6 +104,22 @@ namespace TSreader
             return pids;
         }
 
+        /// <summary>
+        /// Steps onto the next 0x47 byte; at the end of the file the stream stays there.
+        /// </summary>
+        private void SyncToNextSyncByte()
+        {
+            int b;
+            do
+            {
+                b = BaseStream.ReadByte();
+            } while (b != 0x47 && b != -1);
+            if (b == 0x47)
+            {
+                BaseStream.Position -= 1;
+            }
+        }
+
         public void SetToFirstSyncByte()
         {
             BaseStream.Position = FirstSyncBytePosition;   
@@ -112,8 +129,7 @@ namespace TSreader
         {
             // Resyncs on the next 0x47 byte, so a read that starts inside a packet still lands on
             // a packet boundary.
-            while (ReadByte() != 0x47) { }
-            BaseStream.Position -= 1;
+            SyncToNextSyncByte();
             byte[] buffer = new byte[188];
             int pos = Read(buffer, 0, buffer.Length);
             if (pos == 0) return null;
@@ -124,8 +140,7 @@ namespace TSreader
 
         public TransportPacket.TransportPacket GetNextIDRTSPaket()
         {
-            while (ReadByte() != 0x47) { }
-            BaseStream.Position -= 1;
+            SyncToNextSyncByte();
             byte[] buffer = new byte[188];
             int pos = Read(buffer, 0, buffer.Length);
             if (pos == 0) return null;
@@ -143,11 +158,11 @@ namespace TSreader
 
         public TransportPacket.TransportPacket GetPrevTSPaket()
         {
-            while (ReadByte() != 0x47) { }
-            BaseStream.Position -= 1;
+            SyncToNextSyncByte();
             byte[] buffer = new byte[188];
             // After the resync the stream sits just past the packet last read, so going back two
             // packets reads the one before it.
+            if (BaseStream.Position - 2 * (buffer.Length) < FirstSyncBytePosition) return null;
             BaseStream.Position -= 2*(buffer.Length);
             int pos = Read(buffer, 0, buffer.Length);
             if (pos == 0) return null;
@@ -158,14 +173,14 @@ namespace TSreader
 
         public TransportPacket.TransportPacket GetPrevIDRTSPaket()
         {
-            while (ReadByte() != 0x47) { }
-            BaseStream.Position -= 1;
+            SyncToNextSyncByte();
             byte[] buffer = new byte[188];
             TransportPacket.TransportPacket tsp;
             do
             {   
                 // Each pass steps back past the packet just read, walking the file one packet at a
                 // time until it reaches a video IDR packet.
+                if (BaseStream.Position - 2 * (buffer.Length) < FirstSyncBytePosition) return null;
                 BaseStream.Position -= 2 * (buffer.Length);
                 int pos = Read(buffer, 0, buffer.Length);
                 if (pos == 0) return null;
@@ -177,8 +192,7 @@ namespace TSreader
 
         public TransportPacket.TransportPacket FindTSPaket(long pts)
         {
-            while (ReadByte() != 0x47) { }
-            BaseStream.Position -= 1;
+            SyncToNextSyncByte();
 
             BaseStream.Position = FirstSyncBytePosition;
             long startpull = FirstSyncBytePosition;
