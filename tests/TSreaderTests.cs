@@ -11,7 +11,7 @@ namespace Tests
     /// Reads a stream file of 301 packets behind 3 leading bytes: a PAT, then 100 frames of a video
     /// PES packet (PID 256, PTS 90000 + 3600 a frame, an SPS start code every 25th frame, so IDR
     /// packets stand at index 1, 76, 151 and 226), an audio PES packet (PID 257) and a packet
-    /// without a PES.
+    /// without a PES, and the first 100 bytes of one more packet.
     /// </summary>
     public class TSreaderTests : IDisposable
     {
@@ -37,6 +37,7 @@ namespace Tests
                     f.Write(audio, 0, 188);
                     f.Write(Paket(256), 0, 188);
                 }
+                f.Write(Paket(256), 0, 100);
             }
         }
 
@@ -101,6 +102,9 @@ namespace Tests
                 // Halfway between the IDRs at 1000 and 2000 ms the earlier one is taken.
                 Assert.Equal(180000, r.FindIDRTSPaketFromTime(1500).Pes.getPTS());
                 Assert.Equal(77, r.CurrentPaket);
+                // After the last PES packet the last IDR packet is the nearest.
+                Assert.Equal(360000, r.FindIDRTSPaketFromTime(10000).Pes.getPTS());
+                Assert.Equal(227, r.CurrentPaket);
 
                 // From the end of the file the seeks find what they find on a fresh reader.
                 p = r.FindTSPaketFromTime(1000);

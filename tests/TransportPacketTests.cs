@@ -130,6 +130,13 @@ namespace Tests
             Assert.Equal(123456789, p.getPCR());
             Assert.Equal(0, a[11]);
 
+            // Adaptation field only, as on a packet that carries just the PCR.
+            a[3] = 0x20;
+            a[4] = 183;
+            p = new TransportPacket.TransportPacket(a);
+            p.setPCR(987654321);
+            Assert.Equal(987654321, new TransportPacket.TransportPacket(a).getPCR());
+
             a[5] = 0x00;
             byte[] before = (byte[])a.Clone();
             p = new TransportPacket.TransportPacket(a);

@@ -187,13 +187,17 @@ namespace TransportPacket
             }
             // With adaptation field and payload, the payload starts after the header, the length
             // byte and the field itself. For example, a length of 7 gives 4 + 7 + 1 = 12. A length
-            // of 183 gives 188, so no payload is parsed.
-            if (adaptationFieldControl == 0x03)
+            // of 183 gives 188, so no payload is parsed. Control 2 (adaptation field only) reads the
+            // flags too, but keeps payloadOffset at 0.
+            if (adaptationFieldControl == 0x03 || adaptationFieldControl == 0x02)
             {
                 adaptionFieldLenght = TSPacketArray[0x04];
-                if (adaptionFieldLenght > TransportPacket.TSPacketLenght - 5)
-                    throw new ArgumentOutOfRangeException("adaptionFieldLenght > " + (TransportPacket.TSPacketLenght - 5));
-                payloadOffset = TransportPacket.TSPacketLenght - 184 + adaptionFieldLenght + 1;
+                if (adaptationFieldControl == 0x03)
+                {
+                    if (adaptionFieldLenght > TransportPacket.TSPacketLenght - 5)
+                        throw new ArgumentOutOfRangeException("adaptionFieldLenght > " + (TransportPacket.TSPacketLenght - 5));
+                    payloadOffset = TransportPacket.TSPacketLenght - 184 + adaptionFieldLenght + 1;
+                }
 
 
                 // A length of 0 means the flags byte at index 5 is absent and already belongs to

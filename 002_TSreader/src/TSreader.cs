@@ -60,25 +60,36 @@ namespace TSreader
         public TSreader(string filename)
             : base(File.OpenRead(filename))
         {
-            // Skips leading bytes up to the first sync byte, then steps back so the stream sits on
-            // it.
-            while (ReadByte() != 0x47) { }
-            BaseStream.Position -= 1;
-            firstSyncBytePos = BaseStream.Position;
+            try
+            {
+                // Skips leading bytes up to the first sync byte, then steps back so the stream sits on
+                // it.
+                while (ReadByte() != 0x47) { }
+                BaseStream.Position -= 1;
+                firstSyncBytePos = BaseStream.Position;
 
             
-            // The first video IDR packet gives the video PID and the PTS that all time-based seeks
-            // count from.
-            TransportPacket.TransportPacket p = GetNextIDRTSPaket();
-            firstVideoPTS = p.Pes.getPTS();
-            videoPID = p.PID;
-            // Scanning goes on from just after that IDR packet, so audio PIDs that appear only
-            // before it are not listed.
-            audioPIDs = FindAllAudioPIDs();
-            // Any partial packet at the end of the file is left out of the count.
-            paketCount = (BaseStream.Length - firstSyncBytePos) / 188;
+                // The first video IDR packet gives the video PID and the PTS that all time-based seeks
+                // count from.
+                TransportPacket.TransportPacket p = GetNextIDRTSPaket();
+                if (p == null)
+                    throw new InvalidDataException("No video IDR packet in " + filename);
+                firstVideoPTS = p.Pes.getPTS();
+                videoPID = p.PID;
+                // Scanning goes on from just after that IDR packet, so audio PIDs that appear only
+                // before it are not listed.
+                audioPIDs = FindAllAudioPIDs();
+                // Any partial packet at the end of the file is left out of the count.
+                paketCount = (BaseStream.Length - firstSyncBytePos) / 188;
 
-            BaseStream.Position = FirstSyncBytePosition;
+                BaseStream.Position = FirstSyncBytePosition;
+            }
+            catch
+            {
+                // The caller gets no reader to dispose, so the file opened above is closed here.
+                Dispose();
+                throw;
+            }
         }
 
         private List<long> FindAllAudioPIDs()
@@ -132,7 +143,13 @@ namespace TSreader
             SyncToNextSyncByte();
             byte[] buffer = new byte[188];
             int pos = Read(buffer, 0, buffer.Length);
-            if (pos == 0) return null;
+            // A partial packet at the end of the file is no packet; the stream goes back to its
+            // start, so that it stays on a packet boundary.
+            if (pos < buffer.Length)
+            {
+                BaseStream.Position -= pos;
+                return null;
+            }
             TransportPacket.TransportPacket tsp = new TransportPacket.TransportPacket(buffer);
             return tsp;
 
@@ -143,13 +160,21 @@ namespace TSreader
             SyncToNextSyncByte();
             byte[] buffer = new byte[188];
             int pos = Read(buffer, 0, buffer.Length);
-            if (pos == 0) return null;
+            if (pos < buffer.Length)
+            {
+                BaseStream.Position -= pos;
+                return null;
+            }
             TransportPacket.TransportPacket tsp = new TransportPacket.TransportPacket(buffer);
 
             while (!tsp.IsIDR || tsp.Pes.StreamID != VideoStreamID)
             {
                 pos = Read(buffer, 0, buffer.Length);
-                if (pos == 0) return null;
+                if (pos < buffer.Length)
+                {
+                    BaseStream.Position -= pos;
+                    return null;
+                }
                 tsp = new TransportPacket.TransportPacket(buffer);
             }
 
@@ -195,8 +220,8 @@ namespace TSreader
             SyncToNextSyncByte();
 
             BaseStream.Position = FirstSyncBytePosition;
-            long startpull = FirstSyncBytePosition;
-            long endpull = BaseStream.Length;
+            long startpull = 0;
+            long endpull = BaseStream.Length - FirstSyncBytePosition;
             TransportPacket.TransportPacket act;
             long zaehler = 0;
             do
@@ -209,11 +234,16 @@ namespace TSreader
                 middlepull = (middlepull / 188) * 188;
                 BaseStream.Position = middlepull + FirstSyncBytePosition;
                 // Packets without a PES have no PTS to compare, so the search keeps reading until
-                // one has.
+                // one has. With none up to the end of the file, the search goes on in the first half.
                 do
                 {
                     act = GetNextTSPaket();
-                } while (!act.HasPES);
+                } while (act != null && !act.HasPES);
+                if (act == null)
+                {
+                    endpull = middlepull;
+                    continue;
+                }
                 if (act.Pes.getPTS() > pts - ZeitToleranz &&
                     act.Pes.getPTS() < pts + ZeitToleranz) return act;
                 if (act.Pes.getPTS() > pts) endpull = middlepull;
