@@ -93,7 +93,7 @@ namespace TransportPacket
             {
                 // The counter only counts for packets that carry a payload. Those have adaptation
                 // field control 1 or 3, so control 0 or 2 gives -1.
-                if (adaptationFieldControl == 0x03 || adaptationFieldControl == 0x01)
+                if (adaptationFieldControl == AdaptationField.Adaptation_field_payload || adaptationFieldControl == AdaptationField.payload_only)
                 {
                     return continuityCounter;
                 }
@@ -181,7 +181,7 @@ namespace TransportPacket
 
 
             // With payload only, the payload starts right after the 4-byte header: 188 - 184 = 4.
-            if (adaptationFieldControl == 0x01)
+            if (adaptationFieldControl == AdaptationField.payload_only)
             {
                 payloadOffset = TransportPacket.TSPacketLenght - 184;
             }
@@ -189,10 +189,10 @@ namespace TransportPacket
             // byte and the field itself. For example, a length of 7 gives 4 + 7 + 1 = 12. A length
             // of 183 gives 188, so no payload is parsed. Control 2 (adaptation field only) reads the
             // flags too, but keeps payloadOffset at 0.
-            if (adaptationFieldControl == 0x03 || adaptationFieldControl == 0x02)
+            if (adaptationFieldControl == AdaptationField.Adaptation_field_payload || adaptationFieldControl == AdaptationField.Adaptation_field_only)
             {
                 adaptionFieldLenght = TSPacketArray[0x04];
-                if (adaptationFieldControl == 0x03)
+                if (adaptationFieldControl == AdaptationField.Adaptation_field_payload)
                 {
                     if (adaptionFieldLenght > TransportPacket.TSPacketLenght - 5)
                         throw new ArgumentOutOfRangeException("adaptionFieldLenght > " + (TransportPacket.TSPacketLenght - 5));
@@ -271,7 +271,7 @@ namespace TransportPacket
         /// </summary>
         public void setContinuityCounter(byte newValue)
         {
-            if (adaptationFieldControl == 0x01 || adaptationFieldControl == 0x03)
+            if (adaptationFieldControl == AdaptationField.payload_only || adaptationFieldControl == AdaptationField.Adaptation_field_payload)
             {
                 continuityCounter = newValue;
                 // Clears the old counter while keeping the scrambling and adaptation bits in the
