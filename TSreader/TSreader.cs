@@ -18,7 +18,7 @@ namespace TSreader
 
 
         private byte VideoStreamID = 0xE0;
-        private byte AC3StreamID = 0xC0;
+        private byte AudioStreamID = 0xC0;
 
         private long paketCount;
 
@@ -32,7 +32,7 @@ namespace TSreader
             get
             {
                 // Integer division, so a position partway into a packet gives that packet's index.
-                return (BaseStream.Position - firstSyncBytePos) / 188;
+                return (BaseStream.Position - firstSyncBytePos) / TransportPacket.TransportPacket.TSPacketLenght;
             }
         }
 
@@ -64,7 +64,7 @@ namespace TSreader
             {
                 // Skips leading bytes up to the first sync byte, then steps back so the stream sits on
                 // it.
-                while (ReadByte() != 0x47) { }
+                while (ReadByte() != TransportPacket.TransportPacket.SyncByte) { }
                 BaseStream.Position -= 1;
                 firstSyncBytePos = BaseStream.Position;
 
@@ -80,7 +80,7 @@ namespace TSreader
                 // before it are not listed.
                 audioPIDs = FindAllAudioPIDs();
                 // Any partial packet at the end of the file is left out of the count.
-                paketCount = (BaseStream.Length - firstSyncBytePos) / 188;
+                paketCount = (BaseStream.Length - firstSyncBytePos) / TransportPacket.TransportPacket.TSPacketLenght;
 
                 BaseStream.Position = FirstSyncBytePosition;
             }
@@ -104,9 +104,9 @@ namespace TSreader
                 {
                     // Masking with 0xE0 matches the MPEG audio stream IDs 0xC0 to 0xDF; 0xBD and
                     // 0xBF are private streams, which can also carry audio.
-                    if (((p.Pes.StreamID & 0xE0) == 192 ||
-                            p.Pes.StreamID == 0xBD ||
-                            p.Pes.StreamID == 0xBF) & !pids.Contains(p.PID))
+                    if (((p.Pes.StreamID & 0xE0) == AudioStreamID ||
+                            p.Pes.StreamID == StreamType.private_stream_1 ||
+                            p.Pes.StreamID == StreamType.private_stream_2) & !pids.Contains(p.PID))
                     {
                         pids.Add(p.PID);
                     }
@@ -124,8 +124,8 @@ namespace TSreader
             do
             {
                 b = BaseStream.ReadByte();
-            } while (b != 0x47 && b != -1);
-            if (b == 0x47)
+            } while (b != TransportPacket.TransportPacket.SyncByte && b != -1);
+            if (b == TransportPacket.TransportPacket.SyncByte)
             {
                 BaseStream.Position -= 1;
             }
@@ -141,7 +141,7 @@ namespace TSreader
             // Resyncs on the next 0x47 byte, so a read that starts inside a packet still lands on
             // a packet boundary.
             SyncToNextSyncByte();
-            byte[] buffer = new byte[188];
+            byte[] buffer = new byte[TransportPacket.TransportPacket.TSPacketLenght];
             int pos = Read(buffer, 0, buffer.Length);
             // A partial packet at the end of the file is no packet; the stream goes back to its
             // start, so that it stays on a packet boundary.
@@ -158,7 +158,7 @@ namespace TSreader
         public TransportPacket.TransportPacket GetNextIDRTSPaket()
         {
             SyncToNextSyncByte();
-            byte[] buffer = new byte[188];
+            byte[] buffer = new byte[TransportPacket.TransportPacket.TSPacketLenght];
             int pos = Read(buffer, 0, buffer.Length);
             if (pos < buffer.Length)
             {
@@ -184,7 +184,7 @@ namespace TSreader
         public TransportPacket.TransportPacket GetPrevTSPaket()
         {
             SyncToNextSyncByte();
-            byte[] buffer = new byte[188];
+            byte[] buffer = new byte[TransportPacket.TransportPacket.TSPacketLenght];
             // After the resync the stream sits just past the packet last read, so going back two
             // packets reads the one before it.
             if (BaseStream.Position - 2 * (buffer.Length) < FirstSyncBytePosition) return null;
@@ -199,7 +199,7 @@ namespace TSreader
         public TransportPacket.TransportPacket GetPrevIDRTSPaket()
         {
             SyncToNextSyncByte();
-            byte[] buffer = new byte[188];
+            byte[] buffer = new byte[TransportPacket.TransportPacket.TSPacketLenght];
             TransportPacket.TransportPacket tsp;
             do
             {   
@@ -231,7 +231,7 @@ namespace TSreader
                 // through the file. The midpoint is rounded down to a whole packet; for example,
                 // 1000 becomes 940, which is 5 × 188.
                 long middlepull = startpull + (endpull - startpull) / 2;
-                middlepull = (middlepull / 188) * 188;
+                middlepull = (middlepull / TransportPacket.TransportPacket.TSPacketLenght) * TransportPacket.TransportPacket.TSPacketLenght;
                 BaseStream.Position = middlepull + FirstSyncBytePosition;
                 // Packets without a PES have no PTS to compare, so the search keeps reading until
                 // one has. With none up to the end of the file, the search goes on in the first half.
@@ -257,7 +257,7 @@ namespace TSreader
         {
             FindTSPaket(pts);
             // The start of the packet that FindTSPaket found; the forward search begins from here.
-            long mp = BaseStream.Position - 188;
+            long mp = BaseStream.Position - TransportPacket.TransportPacket.TSPacketLenght;
 
             TransportPacket.TransportPacket prev = GetPrevIDRTSPaket();
             long prevPosAfterRead = BaseStream.Position;
