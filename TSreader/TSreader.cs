@@ -95,7 +95,6 @@ namespace TSreader
         private List<long> FindAllAudioPIDs()
         {
             List<long> pids = new List<long>();
-            pids.Clear();
             for (int i = 0; i < 9000; i++)
             {
                 TransportPacket.TransportPacket p = GetNextTSPaket();
@@ -150,8 +149,7 @@ namespace TSreader
                 BaseStream.Position -= pos;
                 return null;
             }
-            TransportPacket.TransportPacket tsp = new TransportPacket.TransportPacket(buffer);
-            return tsp;
+            return new TransportPacket.TransportPacket(buffer);
 
         }
 
@@ -191,8 +189,7 @@ namespace TSreader
             BaseStream.Position -= 2*(buffer.Length);
             int pos = Read(buffer, 0, buffer.Length);
             if (pos == 0) return null;
-            TransportPacket.TransportPacket tsp = new TransportPacket.TransportPacket(buffer);
-            return tsp;
+            return new TransportPacket.TransportPacket(buffer);
 
         }
 
@@ -294,16 +291,14 @@ namespace TSreader
         {
             // The time is in milliseconds on the 90 kHz PTS clock, so 2000 ms is 180000 ticks past
             // the first video PTS.
-            long pts = (time * (long)90)+ firstVideoPTS;
-            TransportPacket.TransportPacket tsp = FindTSPaket(pts);
-            return tsp;
+            long pts = (time * 90)+ firstVideoPTS;
+            return FindTSPaket(pts);
         }
 
         public TransportPacket.TransportPacket FindIDRTSPaketFromTime(long time)
         {
-            long pts = (time * (long)90) + firstVideoPTS;
-            TransportPacket.TransportPacket tsp = FindIDRTSPaket(pts);
-            return tsp;
+            long pts = (time * 90) + firstVideoPTS;
+            return FindIDRTSPaket(pts);
         }
         
 
