@@ -35,15 +35,15 @@ namespace TransportPacket
         /// Writes a 33-bit PCR base as 4 full bytes plus the top bit of the fifth byte. The other 7
         /// bits of that byte become 0.
         /// </summary>
-        public static void setPCR(byte[] array, int offset, long _pts)
+        public static void setPCR(byte[] array, int offset, long _pcr)
         {
-            ulong pts = (ulong)_pts;
+            ulong pcr = (ulong)_pcr;
 
-            array[offset + 0] = (byte)(0xFF & (pts >> 25));
-            array[offset + 1] = (byte)(0xFF & (pts >> 17));
-            array[offset + 2] = (byte)(0xFF & (pts >> 9));
-            array[offset + 3] = (byte)(0xFF & (pts >> 1));
-            array[offset + 4] = (byte)((0x1 & pts) << 7);
+            array[offset + 0] = (byte)(0xFF & (pcr >> 25));
+            array[offset + 1] = (byte)(0xFF & (pcr >> 17));
+            array[offset + 2] = (byte)(0xFF & (pcr >> 9));
+            array[offset + 3] = (byte)(0xFF & (pcr >> 1));
+            array[offset + 4] = (byte)((0x1 & pcr) << 7);
         }
 
         /// <summary>
