@@ -47,7 +47,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job9_OpensAStreamFile()
+        public void OpensAStreamFile()
         {
             using (TSreader.TSreader r = new TSreader.TSreader(datei))
             {
@@ -60,7 +60,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job10_StepsToBothEnds()
+        public void StepsToBothEnds()
         {
             using (TSreader.TSreader r = new TSreader.TSreader(datei))
             {
@@ -87,7 +87,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job11_SeeksByTime()
+        public void SeeksByTime()
         {
             using (TSreader.TSreader r = new TSreader.TSreader(datei))
             {

@@ -14,7 +14,7 @@ namespace Tests
             0x31, 0x00, 0x05, 0xBF, 0x21, 0x11, 0x00, 0x05, 0xA3, 0x01 };
 
         [Fact]
-        public void Job1_ParsesTheHeader()
+        public void ParsesTheHeader()
         {
             byte[] a = Paket(0x1FF);
             a[3] = 0x15;
@@ -40,7 +40,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job1_RefusesWhatIsNoPacket()
+        public void RefusesWhatIsNoPacket()
         {
             Assert.Throws<NullReferenceException>(() => new TransportPacket.TransportPacket(null));
             Assert.Throws<ArgumentOutOfRangeException>(() => new TransportPacket.TransportPacket(new byte[187]));
@@ -54,7 +54,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job2_ReadsThePesHeader()
+        public void ReadsThePesHeader()
         {
             TransportPacket.TransportPacket p = new TransportPacket.TransportPacket(Paket(0x100, PesPtsDts));
             Assert.True(p.HasPES);
@@ -69,7 +69,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job2_AWrongMarkerOrPrefixIsNoPes()
+        public void AWrongMarkerOrPrefixIsNoPes()
         {
             byte[] a = Paket(0x100, PesPtsDts);
             a[4 + 6] = 0x40;
@@ -86,7 +86,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job3_RewritesTimestampsInPlace()
+        public void RewritesTimestampsInPlace()
         {
             byte[] a = Paket(0x100, PesPtsDts);
             TransportPacket.TransportPacket p = new TransportPacket.TransportPacket(a);
@@ -119,7 +119,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job4_ReadsAndRewritesThePcr()
+        public void ReadsAndRewritesThePcr()
         {
             byte[] a = Paket(0x100);
             a[3] = 0x30;
@@ -146,7 +146,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job5_RewritesTheContinuityCounter()
+        public void RewritesTheContinuityCounter()
         {
             byte[] a = Paket(0x100);
             a[3] = 0xD7;
@@ -161,7 +161,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job6_ReadsThePat()
+        public void ReadsThePat()
         {
             // As ffmpeg writes it: pointer field 0, program 1 on PMT PID 0x1000.
             TransportPacket.TransportPacket p = new TransportPacket.TransportPacket(Paket(0,
@@ -185,7 +185,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job7_WritesAndReadsTimestampFields()
+        public void WritesAndReadsTimestampFields()
         {
             byte[] b = new byte[5];
             PTS.setPES_PTSField(b, 0, 90000);
@@ -200,7 +200,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job8_FindsAnIdrStartCode()
+        public void FindsAnIdrStartCode()
         {
             byte[] a = Paket(0x100, 0x00, 0x00, 0x00, 0x01, 0x09, 0xF0, 0x00, 0x00, 0x00, 0x01, 0x67);
             TransportPacket.TransportPacket p = new TransportPacket.TransportPacket(a);
